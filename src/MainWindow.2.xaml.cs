@@ -333,7 +333,7 @@ public partial class MainWindow
             return;
         }
 
-        var admin = usuario.Role is UserRole.Owner or UserRole.Administrator;
+        var admin = usuario.Role is UserRole.Owner or UserRole.Admin;
         PastilhaPapel.Visibility = admin ? Visibility.Visible : Visibility.Collapsed;
         PastilhaPapelText.Text = usuario.RoleName;
 

@@ -11,4 +11,5 @@ public enum EnvioTipo
     SemAcervo,
     SemAcesso,
     Erro,
+    KickExpirou,
 }

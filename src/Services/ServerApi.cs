@@ -340,7 +340,7 @@ public sealed class ServerApi
                            && d.TryGetProperty("ok", out var ok)
                            && ok.ValueKind == JsonValueKind.True;
 
-            resultado.Tipo = enviado ? EnvioTipo.Enviado : EnvioTipo.Pulado;
+            resultado.Tipo = enviado ? EnvioTipo.Enviado : EnvioTipo.Pulo;
             // A real send with no nextIntervalSeconds waits 0. A skipped 200 uses the same wait
             // rule as a 429.
             resultado.EsperarSegundos = enviado
@@ -357,7 +357,7 @@ public sealed class ServerApi
                           && d.TryGetProperty("skipped", out var sk)
                           && sk.ValueKind == JsonValueKind.True;
 
-            resultado.Tipo = limite ? EnvioTipo.Pulado : EnvioTipo.LimiteDoKick;
+            resultado.Tipo = limite ? EnvioTipo.Pulo : EnvioTipo.Cadencia;
             resultado.EsperarSegundos = ErrosDoServidor.EsperaDoLimite(response, retryAfter);
             return resultado;
         }
@@ -382,7 +382,7 @@ public sealed class ServerApi
             bool kickExpirou = code == "kick_expirou"
                                || (code is null && (message ?? "").Contains("expirou", StringComparison.OrdinalIgnoreCase));
 
-            resultado.Tipo = acervo ? EnvioTipo.AcervoInsuficiente
+            resultado.Tipo = acervo ? EnvioTipo.SemAcervo
                 : kickExpirou ? EnvioTipo.KickExpirou
                 : EnvioTipo.Erro;
             resultado.Message = message ?? "Não consegui completar agora. Tenta de novo em instantes.";
