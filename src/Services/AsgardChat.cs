@@ -43,9 +43,10 @@ public sealed class DataTolerante : JsonConverterFactory
         // Numbers, booleans and other non-string tokens are treated like null, not rejected.
         if (leitor.TokenType != JsonTokenType.String) return null;
 
-        // This fast path takes the ISO 8601 forms. Anything else falls back to the
-        // culture-invariant parse below.
-        if (leitor.TryGetDateTime(out DateTime direto)) return direto;
+        // This fast path takes the ISO 8601 forms; one with an offset comes back local, so it is
+        // turned to UTC like the parse below. Anything else falls back to that parse.
+        if (leitor.TryGetDateTime(out DateTime direto))
+            return direto.Kind == DateTimeKind.Local ? direto.ToUniversalTime() : direto;
 
         // Text without an offset is taken as UTC. Text with an offset is converted to UTC, so the
         // result's Kind is Utc.
