@@ -76,7 +76,7 @@ public partial class MainWindow
             }
 
             // Confirma no servidor antes de liberar o ligar.
-            var status = await _server.AutomationStatusAsync();
+            (bool ConsentActive, string Channel, int IntervalSeconds, string Error) status = await _server.AutomationStatusAsync();
             // Verified only when the server reports the consent active and names a non-empty
             // channel.
             _automationConsentVerified = status.ConsentActive && !string.IsNullOrWhiteSpace(status.Channel);

@@ -13,7 +13,7 @@ public partial class MainWindow : Window
     private string LinhaDeDiagnostico(EstadoNaTela e)
     {
         // No line is shown without app access or before access is approved.
-        if (_currentUser?.HasAppAccess != true || e.Estado is EstadoDaTela.SemLogin or EstadoDaTela.PedindoAcesso or EstadoDaTela.AguardandoAprovacao or EstadoDaTela.AssinaturaVencida)
+        if (_currentUser?.HasAppAccess != true || e.Estado is EstadoDaTela.Desconectado or EstadoDaTela.CadastroPendente or EstadoDaTela.AguardandoLiberacao or EstadoDaTela.AssinaturaVencida)
         {
             return "";
         }
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
     {
         var u = _currentUser;
         if (u?.HasAppAccess != true
-            || e.Estado is EstadoDaTela.SemLogin or EstadoDaTela.AssinaturaVencida)
+            || e.Estado is EstadoDaTela.Desconectado or EstadoDaTela.AssinaturaVencida)
         {
             return "";
         }
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
     private string LinhaDeSessao(EstadoNaTela e)
     {
         if (_currentUser?.HasAppAccess != true
-            || e.Estado is EstadoDaTela.SemLogin or EstadoDaTela.AssinaturaVencida)
+            || e.Estado is EstadoDaTela.Desconectado or EstadoDaTela.AssinaturaVencida)
         {
             return "";
         }
@@ -458,6 +458,7 @@ public partial class MainWindow : Window
                     break;
                 case EnvioTipo.SemAcervo:
                 case EnvioTipo.SemAcesso:
+                case EnvioTipo.KickExpirou:
                     PararPelaCentral(resultado);
                     break;
                 default:

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using PrileZo.Automation;
 using PrileZo.Models;
 using PrileZo.Services;
 
@@ -392,8 +391,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         PintarTelaUnica();
     }
 
-    private sealed record EscutaNaFaixa(EstadoDaEscuta Estado, string Faixa, string Frase, string Cor, bool Vazado, AcaoDaEscuta Acao, bool SlotLigado, string Direita);
-
     // Ordem em que a faixa acende. A de teto vem antes de todo o resto: a escuta do dia acabar
     // não é defeito do aparelho.
     private EscutaNaFaixa CalcularEstadoDaEscuta()
@@ -449,7 +446,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return new EscutaNaFaixa(EstadoDaEscuta.CentralRecusou, "A CENTRAL RECUSOU", recado, "Ambar", false, AcaoDaEscuta.Nenhuma, false, nomeDoMicrofone);
         }
 
-        if (_faseDaEscuta is PrileZo.Escuta.FaseDaEscuta.Ouvindo or PrileZo.Escuta.FaseDaEscuta.Enviando)
+        if (_faseDaEscuta is PrileZo.Escuta.FaseDaEscuta.Ouvindo or PrileZo.Escuta.FaseDaEscuta.Gravando)
         {
             return new EscutaNaFaixa(EstadoDaEscuta.Escutando, "OUVINDO VOCÊ", "Ouvindo o seu microfone. Silêncio não é enviado, e o áudio não fica gravado.", "Aurora", false, AcaoDaEscuta.Pausar, true, nomeDoMicrofone);
         }
@@ -707,7 +704,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         _escutaParouPorNaoEstarAoVivo = false;
         await DesligarEscutaAsync();
 
-        var envio = new PrileZo.Escuta.EnvioDeAudio(logger: Log)
+        var envio = new PrileZo.Escuta.EnvioDeAudio(registrar: Log)
         {
             BaseUrl = _config.ServerUrl,
             SessionToken = _server.SessionToken

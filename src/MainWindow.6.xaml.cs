@@ -61,8 +61,8 @@ public partial class MainWindow
                 _codigoDaEscuta = resultado.Codigo;
                 Log("Escuta: " + resultado.Mensagem);
                 // Bloco enviado (ou já enviado): a escuta do servidor é pedida de novo.
-                if (resultado.Tipo is DesfechoDoBloco.BlocoEnviado
-                    or DesfechoDoBloco.JaEnviado)
+                if (resultado.Tipo is DesfechoDoBloco.Aproveitada
+                    or DesfechoDoBloco.Descartada)
                     _ = AtualizarEscutaAsync();
                 // Porta fechada: a escuta fecha se a live saiu do ar.
                 if (resultado.Tipo == DesfechoDoBloco.PortaFechada)
@@ -216,10 +216,9 @@ public partial class MainWindow
 
         // Nestes estados da conta, a autorização e a escuta mandam na coluna.
         var escutaPodeMandar = estado != null
-            && estado.Estado is >= EstadoDaTela.EscutaLiberada and <= EstadoDaTela.EscutaNoAr
-                or >= EstadoDaTela.GuiadaLiberada and <= EstadoDaTela.GuiadaNoAr;
-        var natural = _faseDaEscuta is FaseDaEscuta.Aquecendo or FaseDaEscuta.Calibrando
-            or FaseDaEscuta.Escutando or FaseDaEscuta.Pausada;
+            && estado.Estado is >= EstadoDaTela.SemTermo and <= EstadoDaTela.Pronto;
+        var natural = _faseDaEscuta is FaseDaEscuta.Calibrando or FaseDaEscuta.Ouvindo
+            or FaseDaEscuta.Gravando or FaseDaEscuta.Pausada;
 
         GestoDaColuna gesto = GestoDaColuna.Nenhum;
         string acao = "";
@@ -339,7 +338,7 @@ public partial class MainWindow
 
         // With no account state yet, the comment list is still shown.
         var comComentario = estado == null || estado.Estado is EstadoDaTela.Pronto
-            or EstadoDaTela.Ligado or EstadoDaTela.ForaDoAr or EstadoDaTela.ComentarioRecebido
+            or EstadoDaTela.Ligada or EstadoDaTela.ForaDoAr or EstadoDaTela.ComentarioRecebido
             or EstadoDaTela.Recebendo or EstadoDaTela.Carregando;
         PintarRecebidos(comComentario);
 

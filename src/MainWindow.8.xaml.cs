@@ -21,7 +21,7 @@ namespace PrileZo
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
         /// <summary>Monta a lista de canais com a paleta do tema.</summary>
-        private ListBox hd(IEnumerable<AppPresenceUser> users)
+        private ListBox BuildPresenceList(IEnumerable<AppPresenceUser> users)
         {
             ListBox listBox = new ListBox
             {

@@ -25,7 +25,9 @@ public partial class MainWindow
         VincularEnvio,
         PedirSugestoes,
         VerEAprovar,
-        VerEDescartar
+        VerEDescartar,
+        Aguardar,
+        Assinar
     }
 
     private enum CausaDaParada
@@ -87,7 +89,10 @@ public partial class MainWindow
         Ligada,
         Pausado,
         Pronto,
-        Carregando
+        Carregando,
+        ForaDoAr,
+        ComentarioRecebido,
+        Recebendo
     }
 
     private enum GestoDaColuna

@@ -19,7 +19,7 @@ namespace PrileZo
         {
             if (_esperandoKick != EsperaDaKick.Nenhuma) return;
             _esperandoKick = EsperaDaKick.Login;
-            MostrarAvisoDoStatus("", podeFechar: true);
+            MostrarAvisoDoStatus("", erro: true);
             AplicarEstado();
             try
             {
@@ -30,7 +30,7 @@ namespace PrileZo
                 SetInternetAvailability(true, "");
                 if (string.IsNullOrWhiteSpace(cfg.ClientId))
                 {
-                    MostrarAvisoDoStatus("A central está sem configuração. Avisa o suporte.", podeFechar: true);
+                    MostrarAvisoDoStatus("A central está sem configuração. Avisa o suporte.", erro: true);
                     Log("Login: a central respondeu sem KICK_CLIENT_ID.");
                     // There is no finally here, so this early return has to clear the wait state
                     // itself.
@@ -75,15 +75,15 @@ namespace PrileZo
                 await RefreshSessionStateAsync(loadData: true, showApprovalMessage: false);
                 // The periodic refresh starts only after the first refresh finishes.
                 _sessionRefreshTimer.Start();
-                MostrarAvisoDoStatus("", podeFechar: true);
-                await DepoisDoLoginAsync(entrouAgora: true);
+                MostrarAvisoDoStatus("", erro: true);
+                await DepoisDoLoginAsync(interativo: true);
             }
             catch (OperationCanceledException)
             {
                 _esperandoKick = EsperaDaKick.Nenhuma;
                 _recadoSemSessao = "Demorou demais. Clica de novo em CONECTAR KICK.";
                 var botao = BotaoDaKickNaTela();
-                MostrarAvisoDoStatus(string.IsNullOrWhiteSpace(botao) ? "Demorou demais. Tenta de novo." : "Demorou demais. Clica de novo em " + botao.Trim() + ".", podeFechar: true);
+                MostrarAvisoDoStatus(string.IsNullOrWhiteSpace(botao) ? "Demorou demais. Tenta de novo." : "Demorou demais. Clica de novo em " + botao.Trim() + ".", erro: true);
                 Log("Login expirado."); UpdateUi();
             }
             catch (Exception ex)
@@ -92,7 +92,7 @@ namespace PrileZo
                 if (IsConnectivityFailure(ex)) SetInternetAvailability(false, "Não foi possível acessar a internet ou o servidor do IXVIREN.");
                 Log("Erro login: " + ex.Message);
                 // O detalhe técnico fica no log; na tela vai a frase do erro.
-                MostrarAvisoDoStatus(FraseDoErro(ex, BotaoDaKickNaTela()), podeFechar: true);
+                MostrarAvisoDoStatus(FraseDoErro(ex, BotaoDaKickNaTela()), erro: true);
                 UpdateUi();
             }
         }
@@ -117,7 +117,7 @@ namespace PrileZo
                 if (!form.ShowDialog().GetValueOrDefault())
                 {
                     // Fechar a janela sem mandar não é erro nenhum.
-                    MostrarAvisoDoStatus("", podeFechar: true);
+                    MostrarAvisoDoStatus("", erro: true);
                     Log("Cadastro fechado sem enviar.");
                     UpdateUi();
                     return false;
@@ -131,7 +131,7 @@ namespace PrileZo
                         form.PhoneNumber,
                         form.ReferredBy);
 
-                    MostrarAvisoDoStatus("", podeFechar: true);
+                    MostrarAvisoDoStatus("", erro: true);
                     UpdateUi();
                     Log($"CADASTRO ENVIADO → {_currentUser.FullName} • " +
                         $"Indicado por: {_currentUser.ReferredBy}.");
@@ -147,7 +147,7 @@ namespace PrileZo
                 catch (Exception ex)
                 {
                     Log("Cadastro: " + ex.Message);
-                    MostrarAvisoDoStatus("Não consegui enviar seu cadastro. " + FraseDoErro(ex, null), podeFechar: true);
+                    MostrarAvisoDoStatus("Não consegui enviar seu cadastro. " + FraseDoErro(ex, null), erro: true);
                     UpdateUi();
                     return false;
                 }
@@ -194,7 +194,7 @@ namespace PrileZo
         private async Task<bool> LinkSenderAccountCoreAsync()
         {
             _esperandoKick = EsperaDaKick.Vinculo;
-            MostrarAvisoDoStatus("", podeFechar: true);
+            MostrarAvisoDoStatus("", erro: true);
             AplicarEstado();
             try
             {
@@ -247,7 +247,7 @@ namespace PrileZo
                 UpdateUi();
                 Log($"CONTA DE ENVIO VINCULADA → @{_currentUser.SenderKickName}. " +
                     $"CONTA RECEPTORA → @{ReceiverName(_currentUser)}.");
-                MostrarAvisoDoStatus("", podeFechar: true);
+                MostrarAvisoDoStatus("", erro: true);
                 return true;
             }
             catch (OperationCanceledException)
@@ -264,7 +264,7 @@ namespace PrileZo
                 Log("Conta de envio: " + ex.Message);
                 // A causa aparece em frase normal na caixa de aviso do cabeçalho; o detalhe
                 // técnico bruto fica no log.
-                MostrarAvisoDoStatus("Não consegui ligar a conta que comenta. " + FraseDoErro(ex, BotaoDaKickNaTela()), podeFechar: true);
+                MostrarAvisoDoStatus("Não consegui ligar a conta que comenta. " + FraseDoErro(ex, BotaoDaKickNaTela()), erro: true);
                 UpdateUi();
                 return false;
             }
@@ -525,7 +525,7 @@ namespace PrileZo
 
             await EspelharTermoAsync();
             await LoadMessagesAsync();
-            await LoadHeimdallAsync(verificarQueda: true);
+            await LoadHeimdallAsync(forcar: true);
             await CarregarResumoAsync();
             await AtualizarEscutaAsync();
             await AtualizarConsentimentoDaVozAsync();
@@ -658,7 +658,7 @@ namespace PrileZo
             // This is checked again on click, not left to the menu's visibility.
             if (!IsAdmin()) return;
             AbrirCamadaAdm();
-            Navigate_Click(UsersNavButton, new RoutedEventArgs());
+            NavButton_Click(UsersNavButton, new RoutedEventArgs());
         }
 
         // Sair desta conta pede confirmação: só o segundo clique em até 5 segundos sai.
