@@ -172,6 +172,8 @@ public partial class MainWindow
 
     private void StopAutomation_Click(object sender, RoutedEventArgs e)
     {
+        // Como no PARA do StartAutomation_Click: sem isto o refresh religa sozinho.
+        _paradoPelaPessoa = true;
         StopAutomationInternal();
         Log("Automação parada.");
     }
