@@ -292,11 +292,19 @@ public partial class MainWindow
         if (registrar) Log("ADM: " + texto);
     }
 
-    /// <summary>After the admin lists load, the panel entry shows how many requests wait.</summary>
+    /// <summary>
+    /// After the admin lists load or their selection moves, the panel entry shows how many requests
+    /// wait, and the account buttons follow the account picked: approve one pending, renew one
+    /// approved, set the channel of any.
+    /// </summary>
     private void AtualizarBotoesDoAdm()
     {
         if (PainelAdmItem is not null)
             PainelAdmItem.InputGestureText = PendenciasDoAdm();
+        var conta = UsersList.SelectedItem as VikingUser;
+        ApproveButton.IsEnabled = PendingList.SelectedItem is VikingUser;
+        RenewButton.IsEnabled = conta?.Approved == true;
+        ChannelButton.IsEnabled = conta is not null;
     }
 
     /// <summary>
