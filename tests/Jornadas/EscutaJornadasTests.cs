@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Text;
 using PrileZo.Escuta;
 using PrileZo.Services;
 using PrileZo.Stubs;
@@ -90,16 +89,10 @@ public class EscutaJornadasTests(CentralEmTeste central)
     private static short[] Tom(double segundos) =>
         Enumerable.Range(0, (int)(segundos * 16000)).Select(i => (short)(8000 * Math.Sin(2 * Math.PI * 440 * i / 16000))).ToArray();
 
+    // O WAV sai do próprio app (EnvioDeAudio.EmWav), sem teto que corte.
     private static byte[] Wav(params short[][] trechos)
     {
-        var amostras = trechos.SelectMany(t => t).ToArray();
-        using var m = new MemoryStream();
-        using var w = new BinaryWriter(m);
-        w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + amostras.Length * 2); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16);
-        w.Write(Encoding.ASCII.GetBytes("data")); w.Write(amostras.Length * 2);
-        foreach (var a in amostras) w.Write(a);
-        w.Flush();
-        return m.ToArray();
+        using var envio = new EnvioDeAudio();
+        return envio.EmWav(trechos.SelectMany(t => t).ToArray(), int.MaxValue).Wav;
     }
 }
