@@ -235,6 +235,8 @@ public partial class MainWindow
         {
             _causaDaParada = CausaDaParada.Acesso;
             _paradoPeloServidor = VozDaCasa.FrasePorTexto(r.Message, r.Codigo);
+            // LoadHeimdallAsync clears this cause once access is back, and it only runs with the flag.
+            _heimdallPrecisaAtualizar = true;
         }
 
         // _paradoPeloServidor is set in every branch above before this stop. That makes PodeLigar

@@ -703,6 +703,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         _escutaParouPorNaoEstarAoVivo = false;
         await DesligarEscutaAsync();
+        // Closing the earlier session recorded listening as off; the one starting now stays on.
+        _config.EscutaLigada = true;
+        _configStore.Save(_config);
 
         var envio = new PrileZo.Escuta.EnvioDeAudio(registrar: Log)
         {

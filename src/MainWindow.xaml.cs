@@ -434,14 +434,17 @@ namespace PrileZo
                     _subscriptionBlockNoticeShown = false;
                     // This is a one-shot flag, read and cleared by ConsumirAberturaDoAcervo.
                     _abrirAcervo = true;
-                    var vence = freshUser.VenceEmTexto;
-                    var msg = becameApproved
-                        ? "Aprovado. Seu acervo já está na tela."
-                        : (vence.Length > 0 ? "Renovado até " + freshUser.VenceEmCurto + "." : "Renovado.");
-                    EscreverApoio(msg);
-                    Log(becameApproved
-                        ? "Conta aprovada. Acervo carregado sem clique."
-                        : (vence.Length > 0 ? "Assinatura renovada até " + vence + "." : "Assinatura renovada."));
+                    if (showApprovalMessage)
+                    {
+                        var vence = freshUser.VenceEmTexto;
+                        var msg = becameApproved
+                            ? "Aprovado. Seu acervo já está na tela."
+                            : (vence.Length > 0 ? "Renovado até " + freshUser.VenceEmCurto + "." : "Renovado.");
+                        EscreverApoio(msg);
+                        Log(becameApproved
+                            ? "Conta aprovada. Acervo carregado sem clique."
+                            : (vence.Length > 0 ? "Assinatura renovada até " + vence + "." : "Assinatura renovada."));
+                    }
                 }
                 else if (permissionsChanged)
                 {
@@ -542,6 +545,15 @@ namespace PrileZo
 
         private async void SessionRefreshTimer_Tick(object? sender, EventArgs e)
         {
+            // The phrase rules failed to load at start: they are asked for again until they arrive.
+            if (!_clientPolicy.Carregada)
+                await LoadClientPolicyAsync();
+            // A kept session that found the central down goes through the whole restore again.
+            if (_sessaoAguardandoCentral)
+            {
+                await RestaurarSessaoAsync(_server.SessionToken, _sessaoSalvaEm, regravar: false);
+                return;
+            }
             await RefreshSessionStateAsync(loadData: true, showApprovalMessage: true);
             if (_currentUser?.HasAppAccess == true)
             {
@@ -552,8 +564,9 @@ namespace PrileZo
 
         private async Task SairDaContaAsync()
         {
-            // Para a automação, avisa a central e apaga a chave guardada.
+            // Para a automação e a escuta, avisa a central e apaga a chave guardada.
             StopAutomationInternal();
+            await DesligarEscutaAsync();
             try
             {
                 // Disconnect is attempted only with a token. Any failure is swallowed so
