@@ -135,6 +135,14 @@ public sealed class Estado(Ajustes ajustes, ChatDaKick chat, TimeProvider relogi
 
     public bool EhAdm(Conta c) => c.Papel is Papel.Admin or Papel.Owner && !c.Bloqueada;
 
+    public const string FraseDaKickExpirada = "O acesso da conta de envio à Kick expirou. Vincula a conta de envio de novo.";
+
+    /// <summary>The sender is listed in Central:KickExpirada: its Kick access lapsed.</summary>
+    public bool KickExpirou(Conta c) => c.Emissora is { } n && ajustes.KickExpirada.Contains(n.ToLowerInvariant());
+
+    /// <summary>A sender is linked and Kick still takes its access.</summary>
+    public bool EmissoraAutenticada(Conta c) => c.Emissora is not null && !KickExpirou(c);
+
     /// <summary>Why an account has no access, as the code and phrase of a 403.</summary>
     public (string Codigo, string Frase) SemAcesso(Conta c) =>
         c.Bloqueada ? ("bloqueada", "Sua conta foi bloqueada. Fala com o ADM.")
@@ -237,7 +245,7 @@ public sealed class Estado(Ajustes ajustes, ChatDaKick chat, TimeProvider relogi
 
     /// <summary>
     /// One send cycle, checked in this order: access (403), sender account (403 sem_emissora),
-    /// consent (403 sem_termo), cadence (429 while the interval since the last delivery runs),
+    /// the sender's Kick access (400 kick_expirou), consent (403 sem_termo), cadence (429 while the interval since the last delivery runs),
     /// enough valid phrases (400 acervo_insuficiente), a live channel of another participant
     /// (else a skipped 200). The next valid phrase goes to the next such channel through Kick's
     /// chat; the extract and the receiving account both record it.
@@ -250,6 +258,7 @@ public sealed class Estado(Ajustes ajustes, ChatDaKick chat, TimeProvider relogi
             return new Ciclo(403, Erro(frase, codigo));
         }
         if (c.Emissora is null) return new Ciclo(403, Erro("Falta a conta que comenta.", "sem_emissora"));
+        if (KickExpirou(c)) return new Ciclo(400, Erro(FraseDaKickExpirada, "kick_expirou"));
         if (!c.TermoDoEnvio) return new Ciclo(403, Erro("Falta o termo da automação.", "sem_termo"));
 
         var intervalo = Intervalo(c);

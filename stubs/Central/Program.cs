@@ -11,6 +11,8 @@
 // processo vale na hora:
 //   Central:Dono               nick da Kick que vira dono; sem ele, a primeira conta
 //   Central:ForaDoAr           canais fora do ar, separados por vírgula (padrão: todos ao vivo)
+//   Central:KickExpirada       contas de envio cujo acesso à Kick expirou, separadas por vírgula
+//                              (padrão: nenhuma); vincular outra conta de envio religa o envio
 //   Central:ChavePix           chave Pix que a loja mostra (padrão: vazia)
 //   Central:Plano              nome do plano (padrão: mensal)
 //   Central:DiasDoPlano        dias que aprovar e renovar somam (padrão: 30)
@@ -135,4 +137,8 @@ public sealed class Ajustes(IConfiguration config)
     public IReadOnlySet<string> ForaDoAr => Texto("ForaDoAr", "")
         .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
         .Select(c => c.Trim('/').ToLowerInvariant()).ToHashSet();
+
+    public IReadOnlySet<string> KickExpirada => Texto("KickExpirada", "")
+        .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        .Select(n => n.TrimStart('@').ToLowerInvariant()).ToHashSet();
 }

@@ -67,7 +67,8 @@ public static partial class Rotas
 
         object Login(Conta c, string token) => new
         {
-            sessionToken = token, user = e.Usuario(c), accountType = "receiver", senderAuthenticated = c.Emissora is not null,
+            sessionToken = token, user = e.Usuario(c), accountType = "receiver", senderAuthenticated = e.EmissoraAutenticada(c),
+            senderIssue = e.KickExpirou(c) ? Estado.FraseDaKickExpirada : "",
         };
 
         Conta? Alvo(long id) => e.Contas.GetValueOrDefault(id);
@@ -167,13 +168,19 @@ public static partial class Rotas
 
         app.MapGet("/api/accounts/status", (HttpContext ctx) => Com(ctx, c => Json(new
         {
-            accountType = "receiver", senderLinked = c.Emissora is not null, senderAuthenticated = c.Emissora is not null,
-            senderIssue = c.Emissora is null ? "Falta a conta que comenta." : "",
+            accountType = "receiver", senderLinked = c.Emissora is not null, senderAuthenticated = e.EmissoraAutenticada(c),
+            senderIssue = c.Emissora is null ? "Falta a conta que comenta." : e.KickExpirou(c) ? Estado.FraseDaKickExpirada : "",
         })));
 
-        // Nenhuma rota apaga a conta de envio, então nunca há o que desfazer.
-        app.MapPost("/api/accounts/sender/restore", (HttpContext ctx) => Com(ctx, c =>
-            Falha(404, "Nenhuma conta de envio apagada pra desfazer.", "nada_a_desfazer")));
+        // Nenhuma rota apaga a conta de envio, então nunca há o que desfazer; uma chave da Kick
+        // expirada o stand-in não renova: só vincular a conta de novo.
+        app.MapPost("/api/accounts/sender/restore", (HttpContext ctx) => Com(ctx, c => e.KickExpirou(c)
+            ? Json(new
+            {
+                ok = false, accountType = "receiver", senderAuthenticated = false, senderKickName = c.Emissora,
+                senderIssue = Estado.FraseDaKickExpirada, code = "kick_expirou",
+            })
+            : Falha(404, "Nenhuma conta de envio apagada pra desfazer.", "nada_a_desfazer")));
 
         app.MapPost("/api/access-request", (Cadastro p, HttpContext ctx) => Com(ctx, c =>
         {
@@ -276,8 +283,8 @@ public static partial class Rotas
 
         app.MapGet("/api/automation/status", (HttpContext ctx) => Com(ctx, c => Json(new
         {
-            accepted = c.TermoDoEnvio && c.Emissora is not null, channelSlug = c.Emissora ?? "",
-            intervalSeconds = e.Intervalo(c), error = "",
+            accepted = c.TermoDoEnvio && e.EmissoraAutenticada(c), channelSlug = c.Emissora ?? "",
+            intervalSeconds = e.Intervalo(c), error = e.KickExpirou(c) ? Estado.FraseDaKickExpirada : "",
         })));
 
         app.MapPost("/api/automation/consent", (TermoDoEnvio t, HttpContext ctx) => Com(ctx, c =>
@@ -509,7 +516,7 @@ public static partial class Rotas
         $"<!DOCTYPE html><html lang=\"pt-BR\"><head><meta charset=\"utf-8\"><title>Kick (stand-in)</title></head><body><p>{WebUtility.HtmlEncode(erro)}</p></body></html>";
 
     /// <summary>
-    /// Where the send path stops first (access, sender, consent, phrases, a live channel to
+    /// Where the send path stops first (access, sender, its Kick token, consent, phrases, a live channel to
     /// receive), each step passed on the way, and how the account's own channel receives.
     /// </summary>
     private static object Diagnostico(Estado e, Conta c)
@@ -521,6 +528,7 @@ public static partial class Rotas
         {
             ("access", e.TemAcesso(c), "ACESSO: " + (e.TemAcesso(c) ? "liberado" : e.SemAcesso(c).Frase)),
             ("sender_account", c.Emissora is not null, "EMISSORA: " + (c.Emissora is null ? "falta a conta que comenta" : "@" + c.Emissora)),
+            ("token", !e.KickExpirou(c), "TOKEN: " + (e.KickExpirou(c) ? Estado.FraseDaKickExpirada : "aceito pela Kick")),
             ("termo", c.TermoDoEnvio, "TERMO: " + (c.TermoDoEnvio ? "autorizado" : "falta autorizar")),
             ("acervo", validas >= a.FrasesExigidas, $"ACERVO: {validas}/{a.FrasesExigidas} frases válidas"),
             ("rede", noAr > 0, $"REDE: {noAr} canal(is) ao vivo para receber"),

@@ -51,6 +51,24 @@ public class EnvioJornadasTests(CentralEmTeste central)
     }
 
     [Fact]
+    public async Task KickExpirada_ParaPelaEmissora_AteVincularOutraConta()
+    {
+        var conta = await central.ContaProntaAsync("expirada");
+        central.Ajustar("KickExpirada", conta.Emissora);
+
+        var parou = await conta.Api.SendAutomationAsync();
+        Assert.Equal((EnvioTipo.KickExpirou, true), (parou.Tipo, parou.PelaEmissora));
+        var status = await conta.Api.AccountsStatusAsync();
+        Assert.Equal((true, false), (status.SenderLinked, status.SenderAuthenticated));
+        Assert.False((await conta.Api.RestaurarEmissoraAsync())!.Ok);
+
+        var outra = conta.Nick + "_n";
+        Assert.True((await central.VincularEnvioAsync(conta.Api, outra)).SenderAuthenticated);
+        await conta.Api.SaveAutomationConsentAsync(true, outra);
+        Assert.Equal(EnvioTipo.Enviado, (await conta.Api.SendAutomationAsync()).Tipo);
+    }
+
+    [Fact]
     public async Task Frases_IncluirEditarApagar_DentroDaPolitica()
     {
         var conta = await central.ContaLiberadaAsync("frases");
