@@ -245,10 +245,10 @@ public sealed class Estado(Ajustes ajustes, ChatDaKick chat, TimeProvider relogi
 
     /// <summary>
     /// One send cycle, checked in this order: access (403), sender account (403 sem_emissora),
-    /// the sender's Kick access (400 kick_expirou), consent (403 sem_termo), cadence (429 while the interval since the last delivery runs),
-    /// enough valid phrases (400 acervo_insuficiente), a live channel of another participant
-    /// (else a skipped 200). The next valid phrase goes to the next such channel through Kick's
-    /// chat; the extract and the receiving account both record it.
+    /// the sender's Kick access (400 kick_expirou), consent (403 sem_termo), cadence (429 while the
+    /// interval since the last delivery runs), enough valid phrases (400 acervo_insuficiente), a
+    /// live channel of another participant (else a skipped 200). The next valid phrase goes to the
+    /// next such channel through Kick's chat; the extract and the receiving account both record it.
     /// </summary>
     public Ciclo Enviar(Conta c)
     {

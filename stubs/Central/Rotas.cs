@@ -516,8 +516,8 @@ public static partial class Rotas
         $"<!DOCTYPE html><html lang=\"pt-BR\"><head><meta charset=\"utf-8\"><title>Kick (stand-in)</title></head><body><p>{WebUtility.HtmlEncode(erro)}</p></body></html>";
 
     /// <summary>
-    /// Where the send path stops first (access, sender, its Kick token, consent, phrases, a live channel to
-    /// receive), each step passed on the way, and how the account's own channel receives.
+    /// Where the send path stops first (access, sender, its Kick token, consent, phrases, a live
+    /// channel to receive), each step passed on the way, and how the account's own channel receives.
     /// </summary>
     private static object Diagnostico(Estado e, Conta c)
     {
