@@ -62,7 +62,7 @@ public partial class ApprovalReasonWindow : Window
     private static string NomeCurto(VikingUser user)
     {
         var slug = string.IsNullOrWhiteSpace(user.ReceiverChannelSlug)
-            ? user.Name
+            ? ""
             : user.ReceiverChannelSlug;
         return string.IsNullOrWhiteSpace(slug) ? user.Name : "@" + slug;
     }

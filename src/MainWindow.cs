@@ -287,6 +287,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             if (_atualizacaoAnunciada != update.Version)
             {
                 _atualizacaoAnunciada = update.Version;
+                // Um arquivo pronto é de uma versão anunciada antes: a nova ainda tem de ser baixada.
+                _atualizacaoPronta = null;
                 Log($"Atualização disponível: {atual} → {nova}{(update.Required ? " (obrigatória)" : "")}.");
             }
 

@@ -564,6 +564,11 @@ public partial class MainWindow
             MessageCharacterCountText.Text = $"{count} de {MinMessageLength} · faltam {missing}";
             MessageCharacterCountText.Foreground = Pincel("Ambar");
         }
+        else if (count > MaxMessageLength)
+        {
+            MessageCharacterCountText.Text = $"{count}/{MaxMessageLength} · {count - MaxMessageLength} a mais";
+            MessageCharacterCountText.Foreground = Pincel("Ambar");
+        }
         else
         {
             MessageCharacterCountText.Text = $"{count}/{MaxMessageLength} · pode salvar";

@@ -203,7 +203,9 @@ public sealed class SessaoDeEscuta
 
         lock (_tranca)
         {
-            MudarFase(FaseDaEscuta.Parada);
+            // A session turned on again while the block was closing keeps its own phase.
+            if (!_ligada)
+                MudarFase(FaseDaEscuta.Parada);
         }
     }
 

@@ -44,9 +44,10 @@ public sealed class DataTolerante : JsonConverterFactory
         if (leitor.TokenType != JsonTokenType.String) return null;
 
         // This fast path takes the ISO 8601 forms; one with an offset comes back local, so it is
-        // turned to UTC like the parse below. Anything else falls back to that parse.
+        // turned to UTC, and one without is taken as UTC, like the parse below. Anything else
+        // falls back to that parse.
         if (leitor.TryGetDateTime(out DateTime direto))
-            return direto.Kind == DateTimeKind.Local ? direto.ToUniversalTime() : direto;
+            return direto.Kind == DateTimeKind.Local ? direto.ToUniversalTime() : DateTime.SpecifyKind(direto, DateTimeKind.Utc);
 
         // Text without an offset is taken as UTC. Text with an offset is converted to UTC, so the
         // result's Kind is Utc.
@@ -296,6 +297,8 @@ public sealed class EsperaNaPorta : IDisposable
         using NetworkStream stream = client.GetStream();
         using StreamReader reader = new(stream, Encoding.ASCII, true, leaveOpen: true);
         string requestLine = await reader.ReadLineAsync(cancellationToken) ?? "";
+        // The headers are read up to the blank line, so the socket does not close on unread data.
+        while (!string.IsNullOrEmpty(await reader.ReadLineAsync(cancellationToken))) { }
         // A request line such as "GET /callback?code=x HTTP/1.1" gives "/callback?code=x" as the
         // second token. A missing token falls back to "/".
         string target = requestLine.Split(' ').ElementAtOrDefault(1) ?? "/";

@@ -58,6 +58,29 @@ public class EscutaJornadasTests(CentralEmTeste central)
     }
 
     [Fact]
+    public async Task ReligarEnquantoODesligarFechaOBloco_NovaSessaoNaoFicaParada()
+    {
+        var fechar = new TaskCompletionSource<short[]>();
+        var sessao = new SessaoDeEscuta((_, _) => Task.FromResult<ICapturaDeAudio>(new CapturaQueFechaDevagar(fechar.Task)),
+            _ => throw new InvalidOperationException("nada sobe"), _ => { });
+        Assert.True(await sessao.LigarAsync());
+
+        var desligando = sessao.DesligarAsync();
+        Assert.True(await sessao.LigarAsync());
+        fechar.SetResult([]);
+        await desligando;
+
+        Assert.Equal(FaseDaEscuta.Calibrando, sessao.Fase);
+    }
+
+    private sealed class CapturaQueFechaDevagar(Task<short[]> fechar) : ICapturaDeAudio
+    {
+        public void IniciarBloco() { }
+        public Task<short[]> FecharBlocoAsync(bool subir) => fechar;
+        public void Parar() { }
+    }
+
+    [Fact]
     public async Task ConsentimentoDaVoz_AutorizaERetira()
     {
         var api = (await central.ContaLiberadaAsync("voz")).Api;
