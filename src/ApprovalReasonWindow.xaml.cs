@@ -61,9 +61,7 @@ public partial class ApprovalReasonWindow : Window
     // @ do canal quando tem, senão o nome da conta.
     private static string NomeCurto(VikingUser user)
     {
-        var slug = string.IsNullOrWhiteSpace(user.ReceiverChannelSlug)
-            ? ""
-            : user.ReceiverChannelSlug;
+        var slug = user.ReceiverChannelSlug;
         return string.IsNullOrWhiteSpace(slug) ? user.Name : "@" + slug;
     }
 

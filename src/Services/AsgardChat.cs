@@ -47,7 +47,9 @@ public sealed class DataTolerante : JsonConverterFactory
         // turned to UTC, and one without is taken as UTC, like the parse below. Anything else
         // falls back to that parse.
         if (leitor.TryGetDateTime(out DateTime direto))
-            return direto.Kind == DateTimeKind.Local ? direto.ToUniversalTime() : DateTime.SpecifyKind(direto, DateTimeKind.Utc);
+            return direto.Kind == DateTimeKind.Local
+                ? direto.ToUniversalTime()
+                : DateTime.SpecifyKind(direto, DateTimeKind.Utc);
 
         // Text without an offset is taken as UTC. Text with an offset is converted to UTC, so the
         // result's Kind is Utc.
