@@ -128,11 +128,11 @@ internal static class Instalacao
         {
             string atual = FileVersionInfo.GetVersionInfo(origem).FileVersion ?? "";
             string existente = FileVersionInfo.GetVersionInfo(instalado).FileVersion ?? "";
-            if (Version.TryParse(atual, out Version? a) && Version.TryParse(existente, out Version? b))
+            if (Version.TryParse(atual, out Version? versaoBaixada) && Version.TryParse(existente, out Version? versaoInstalada))
             {
                 // Version compares numerically, so 1.10.0 is greater than 1.9.0, unlike a text
                 // comparison.
-                return a > b;
+                return versaoBaixada > versaoInstalada;
             }
         }
         catch

@@ -164,9 +164,9 @@ public partial class MainWindow
             StopAutomationInternal();
             // A blank exception message falls back to the type name, so the screen never says "não
             // ligou: " with nothing after it.
-            var m = string.IsNullOrWhiteSpace(ex.Message) ? ex.GetType().FullName ?? "Erro desconhecido" : ex.Message;
-            Log("Falha ao iniciar a automação: " + m);
-            AutomationCountdownText.Text = "não ligou: " + m;
+            var mensagem = string.IsNullOrWhiteSpace(ex.Message) ? ex.GetType().FullName ?? "Erro desconhecido" : ex.Message;
+            Log("Falha ao iniciar a automação: " + mensagem);
+            AutomationCountdownText.Text = "não ligou: " + mensagem;
         }
     }
 
@@ -465,9 +465,9 @@ public partial class MainWindow
 
         try
         {
-            var e = await _server.MeusEnviosAsync(1);
+            var extrato = await _server.MeusEnviosAsync(1);
             // A missing summary becomes an empty one, so later reads need no null check.
-            _resumoDeEnvios = e.Resumo ?? new ExtratoResumo();
+            _resumoDeEnvios = extrato.Resumo ?? new ExtratoResumo();
 
             // O servidor é quem guarda o último envio (`ultimoEnvio`, ISO UTC): vale se foi hoje.
             if (_ultimoEnvioEm == null
@@ -521,7 +521,7 @@ public partial class MainWindow
     private void Filete_SizeChanged(object sender, SizeChangedEventArgs e) => AtualizarFilete();
 
     /// O texto do termo: o mesmo para a tela cheia e para a faixa de baixo.
-    private static string TextoDoTermo(PrileZo.Models.VikingUser u)
+    private static string TextoDoTermo(VikingUser u)
     {
         // A blank sender name makes the text say "de envio" instead of "@name".
         var conta = string.IsNullOrWhiteSpace(u.SenderKickName) ? "de envio" : "@" + u.SenderKickName;

@@ -47,7 +47,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     // Pergunta ao servidor como está a escuta de hoje. Se ela estava ligada
     // quando o programa fechou, tenta religar uma vez, sozinha.
-    private async System.Threading.Tasks.Task AtualizarEscutaAsync()
+    private async Task AtualizarEscutaAsync()
     {
         if (_currentUser?.HasAppAccess != true)
         {
@@ -100,7 +100,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
     }
 
-    private async System.Threading.Tasks.Task AtualizarConsentimentoDaVozAsync()
+    private async Task AtualizarConsentimentoDaVozAsync()
     {
         if (_currentUser?.HasAppAccess != true)
         {
@@ -132,19 +132,19 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void DesenharConsentimentoDaVoz()
     {
-        var aUtilizacao = _consentimentoDaVoz;
+        var consentimento = _consentimentoDaVoz;
         // Without text or a version there is nothing to authorize against, so the card is hidden.
-        if (aUtilizacao?.Texto is null || string.IsNullOrWhiteSpace(aUtilizacao.Versao))
+        if (consentimento?.Texto is null || string.IsNullOrWhiteSpace(consentimento.Versao))
         {
             ConsentimentoDaVozCard.Visibility = Visibility.Collapsed;
             PintarTelaUnica();
             return;
         }
 
-        ConsentimentoTituloText.Text = aUtilizacao.Texto.Titulo;
-        ConsentimentoResumoText.Text = aUtilizacao.Texto.Resumo;
+        ConsentimentoTituloText.Text = consentimento.Texto.Titulo;
+        ConsentimentoResumoText.Text = consentimento.Texto.Resumo;
         ConsentimentoBlocosPanel.Children.Clear();
-        foreach (var bloco in aUtilizacao.Texto.Blocos)
+        foreach (var bloco in consentimento.Texto.Blocos)
         {
             ConsentimentoBlocosPanel.Children.Add(new TextBlock { Text = bloco.Titulo, Style = (Style)FindResource("Rotulo"), Margin = new Thickness(0, 12, 0, 0) });
             var primeiro = true;
@@ -158,12 +158,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // The guard flag stops ConsentimentoDaVoz_Changed from sending a request for a value the
         // code set itself.
         _mexendoNaCaixaDaVoz = true;
-        ConsentimentoDaVozCheck.IsChecked = aUtilizacao.Ligado;
+        ConsentimentoDaVozCheck.IsChecked = consentimento.Ligado;
         _mexendoNaCaixaDaVoz = false;
 
-        ConsentimentoEstadoText.Text = aUtilizacao.Ligado
+        ConsentimentoEstadoText.Text = consentimento.Ligado
             ? "Autorizado. Desmarque quando quiser: a sua conta volta na hora a postar só o que você escreveu."
-            : aUtilizacao.Aceito
+            : consentimento.Aceito
                 ? "Você já leu este texto e retirou a autorização. A sua conta está postando só o que você escreveu."
                 : "Sem esta autorização, a sua conta posta só as frases que você mesmo escreveu.";
 
@@ -271,7 +271,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     // Consulta de uma vez. true ao vivo, false fora do ar, null quando não deu
     // para saber. Só a sessão vencida passa adiante.
-    private async System.Threading.Tasks.Task<bool?> ChecarSeEstouAoVivoAsync()
+    private async Task<bool?> ChecarSeEstouAoVivoAsync()
     {
         if (_currentUser is null)
         {
@@ -307,9 +307,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return;
         }
 
-        var aVerAEscuta = PodeVerAEscuta();
-        BlocoDaEscuta.Visibility = aVerAEscuta ? Visibility.Visible : Visibility.Collapsed;
-        if (!aVerAEscuta)
+        var escutaVisivel = PodeVerAEscuta();
+        BlocoDaEscuta.Visibility = escutaVisivel ? Visibility.Visible : Visibility.Collapsed;
+        if (!escutaVisivel)
         {
             // Hiding the block also stops an open or paused session, without waiting. That stop
             // saves EscutaLigada as false and redraws again.
@@ -395,16 +395,16 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     // não é defeito do aparelho.
     private EscutaNaFaixa CalcularEstadoDaEscuta()
     {
-        var minhaConta = _escutaDoServidor?.Horas;
+        var horas = _escutaDoServidor?.Horas;
         var microfone = MicrofoneEscolhido();
         var nomeDoMicrofone = microfone?.Nome ?? "";
 
         // O teto manda a mensagem, vindo de onde vier: o contador da conta ou a escuta
         // que a central recusou por esse limite.
-        if ((minhaConta is { Teto: > 0, Restantes: <= 0 })
+        if ((horas is { Teto: > 0, Restantes: <= 0 })
             || string.Equals(_codigoDaEscuta, CodigoTetoDaConta, StringComparison.Ordinal))
         {
-            var volta = string.IsNullOrWhiteSpace(minhaConta?.VoltaEm) ? "" : $" Volta às {minhaConta.VoltaEm}.";
+            var volta = string.IsNullOrWhiteSpace(horas?.VoltaEm) ? "" : $" Volta às {horas.VoltaEm}.";
             return new EscutaNaFaixa(EstadoDaEscuta.TetoAtingido, "TETO DE HOJE ATINGIDO", $"Você usou as horas de escuta de hoje.{volta} O resto do plano continua funcionando normal.", "Ambar", false, AcaoDaEscuta.Nenhuma, false, "");
         }
 
@@ -662,7 +662,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         await DesligarEscutaAsync();
     }
 
-    private async System.Threading.Tasks.Task LigarEscutaAsync()
+    private async Task LigarEscutaAsync()
     {
         // These are the same gates the band uses, so a start cannot get past what the dashboard
         // shows as blocked.
@@ -717,7 +717,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         _escuta = new PrileZo.Escuta.SessaoDeEscuta(
             PrileZo.Escuta.CapturaDoMicrofone.Fabricar(microfone.Indice),
             amostras => envio.EnviarBlocoAsync(amostras),
-            estado => AoEventoDaEscuta(estado));
+            evento => AoEventoDaEscuta(evento));
 
         // The message and code of the previous session are cleared, so an old refusal or cap does
         // not colour the new band.
@@ -728,7 +728,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         await _escuta.LigarAsync();
     }
 
-    private async System.Threading.Tasks.Task DesligarEscutaAsync()
+    private async Task DesligarEscutaAsync()
     {
         // The fields are cleared before the await, so a second call arriving meanwhile finds no
         // session and does not stop or dispose the same capture twice.
@@ -775,7 +775,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
 
     // Se estamos escutando e a live acabou, fecha o microfone.
-    private async System.Threading.Tasks.Task FecharEscutaSeSaiuDoArAsync()
+    private async Task FecharEscutaSeSaiuDoArAsync()
     {
         if (_escuta is null)
         {

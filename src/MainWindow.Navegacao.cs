@@ -39,11 +39,11 @@ namespace PrileZo
                 TextBlock versao = new TextBlock
                 {
                     Text = item.VersaoTexto,
-                    FontFamily = (System.Windows.Media.FontFamily)FindResource("Mono"),
+                    FontFamily = (FontFamily)FindResource("Mono"),
                     FontSize = (double)FindResource("TamanhoNota"),
                     Foreground = Pincel(string.IsNullOrWhiteSpace(item.VersaoCliente) ? "Ambar" : "Ink4"),
                     Margin = new Thickness(12, 0, 0, 0),
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center
+                    VerticalAlignment = VerticalAlignment.Center
                 };
                 // Docking the version on the right before the name is added lets the name, as the
                 // last child, fill the remaining width.

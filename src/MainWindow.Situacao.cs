@@ -384,7 +384,7 @@ public partial class MainWindow : Window
         }
         if (_meuAcervo != null)
         {
-            return _meuAcervo.Linhas().Count(d => d.Valida);
+            return _meuAcervo.Linhas().Count(linha => linha.Valida);
         }
         return _heimdallEstado == null ? 0 : Math.Max(0, _heimdallEstado.Validas);
     }

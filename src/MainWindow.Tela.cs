@@ -222,11 +222,11 @@ public partial class MainWindow
         // The key pairs the two flags as text, e.g. "True|False" for an admin without app access.
         // It is stored only while the dashboard is hidden, so a role change that happens with the
         // dashboard on screen is picked up by a later call.
-        var phase = $"{admin}|{access}";
+        var papel = $"{admin}|{access}";
         // Só arma a visão quando a trilha realmente mudou.
-        if (_papelDesenhado != phase && DashboardCard.Visibility != Visibility.Visible)
+        if (_papelDesenhado != papel && DashboardCard.Visibility != Visibility.Visible)
         {
-            _papelDesenhado = phase;
+            _papelDesenhado = papel;
             // Se alguém está no bloqueio, nos recados ou no registro, a tela não é arrumada por baixo.
             if (SubscriptionBlockCard.Visibility != Visibility.Visible
                 && AdminMessagesCard.Visibility != Visibility.Visible
@@ -396,23 +396,23 @@ public partial class MainWindow
     {
         // Precedence is exempt or no plan, then overdue, grace, days left, short due date.
         if (u.IsSubscriptionExempt || u.NomeDoPlano.Length == 0) return u.RoleName;
-        var p = u.NomeDoPlano;
+        var plano = u.NomeDoPlano;
 
         if (u.SubscriptionOverdue)
-            return u.VenceEmCurto.Length > 0 ? $"{p} · venceu {u.VenceEmCurto}" : p + " · vencida";
+            return u.VenceEmCurto.Length > 0 ? $"{plano} · venceu {u.VenceEmCurto}" : plano + " · vencida";
 
         if (u.EmCarencia)
         {
-            var bau = (u.AssinaturaCarenciaAte ?? "").Trim();
+            var carenciaAte = (u.AssinaturaCarenciaAte ?? "").Trim();
             // Only the first five characters of the grace date are shown.
-            return bau.Length > 0 ? p + " · renova até " + bau.Substring(0, Math.Min(5, bau.Length))
-                : p + " · venceu";
+            return carenciaAte.Length > 0 ? plano + " · renova até " + carenciaAte.Substring(0, Math.Min(5, carenciaAte.Length))
+                : plano + " · venceu";
         }
 
         if (u.DiasRestantes is { } dias)
-            return dias > 1 ? $"{p} · vence em {dias} dias" : dias == 1 ? p + " · vence amanhã"
-                : p + " · vence hoje";
-        return u.VenceEmCurto.Length > 0 ? $"{p} · vence {u.VenceEmCurto}" : p;
+            return dias > 1 ? $"{plano} · vence em {dias} dias" : dias == 1 ? plano + " · vence amanhã"
+                : plano + " · vence hoje";
+        return u.VenceEmCurto.Length > 0 ? $"{plano} · vence {u.VenceEmCurto}" : plano;
     }
 
     /// <summary>Acende um pedaço da quilha e o separador que o divide do pedaço de cima.</summary>
@@ -452,7 +452,7 @@ public partial class MainWindow
         try
         {
             var presence = await _server.AppPresenceAsync();
-            var overlays = presence.Users.Where(item => item.AppOpen).ToList();
+            var open = presence.Users.Where(item => item.AppOpen).ToList();
             var closed = presence.Users.Where(item => !item.AppOpen).ToList();
 
             var tabStyle = (Style)FindResource(typeof(TabItem));
@@ -465,7 +465,7 @@ public partial class MainWindow
             {
                 Header = $"ABERTOS ({presence.OpenAccounts})",
                 Style = tabStyle,
-                Content = BuildPresenceList(overlays)
+                Content = BuildPresenceList(open)
             });
             tabs.Items.Add(new TabItem
             {

@@ -199,14 +199,14 @@ public partial class MainWindow
         var comAcesso = _currentUser?.HasAppAccess == true;
         // Three separate consent sources. Any one of them pending puts the column into "FALTA
         // VOCÊ".
-        var esperaConsentimento = comAcesso && _termoEspelhado
+        var esperaConsentimentoDaRede = comAcesso && _termoEspelhado
             && ConsentCheck.Visibility == Visibility.Visible && !_automationConsentVerified;
-        var esperaConsentimentoDeVoz = comAcesso && PodeVerAEscuta() && FaltaAceitarOTermo()
+        var esperaTermoDaEscuta = comAcesso && PodeVerAEscuta() && FaltaAceitarOTermo()
             && !TermoEDeOutraVersao();
-        var esperaConsentimentoDaRede = comAcesso && _consentimentoDaVoz is { Texto: not null } cvoz
+        var esperaConsentimentoDaVoz = comAcesso && _consentimentoDaVoz is { Texto: not null } cvoz
             && !string.IsNullOrWhiteSpace(cvoz.Versao) && !cvoz.Ligado;
-        var esperaConsentimentoAgora = esperaConsentimento || esperaConsentimentoDeVoz
-            || esperaConsentimentoDaRede;
+        var esperaConsentimentoAgora = esperaConsentimentoDaRede || esperaTermoDaEscuta
+            || esperaConsentimentoDaVoz;
         // Sem nada faltando, a folha dispensada volta a aparecer na próxima falta.
         if (!esperaConsentimentoAgora) _folhaDispensada = false;
         // The network consent card always mirrors the consent checkbox's visibility.
@@ -217,7 +217,7 @@ public partial class MainWindow
         // Nestes estados da conta, a autorização e a escuta mandam na coluna.
         var escutaPodeMandar = estado != null
             && estado.Estado is >= EstadoDaTela.SemTermo and <= EstadoDaTela.Pronto;
-        var natural = _faseDaEscuta is FaseDaEscuta.Calibrando or FaseDaEscuta.Ouvindo
+        var faseEmAndamento = _faseDaEscuta is FaseDaEscuta.Calibrando or FaseDaEscuta.Ouvindo
             or FaseDaEscuta.Gravando or FaseDaEscuta.Pausada;
 
         GestoDaColuna gesto = GestoDaColuna.Nenhum;
@@ -251,8 +251,8 @@ public partial class MainWindow
             rotulo = "FALTA VOCÊ";
             cor = "Ambar";
             ponteirinhoVazado = false;
-            fraseDaTela = esperaConsentimentoDeVoz && !esperaConsentimento
-                && !esperaConsentimentoDaRede
+            fraseDaTela = esperaTermoDaEscuta && !esperaConsentimentoDaRede
+                && !esperaConsentimentoDaVoz
                 ? "Falta a autorização do microfone."
                 : "Falta a sua autorização.";
             gesto = GestoDaColuna.LerEAutorizar;
@@ -270,7 +270,7 @@ public partial class MainWindow
             fraseDaTela = escuta.Estado == EstadoDaEscuta.Escutando ? "" : escuta.Frase;
             // In a running phase the button always offers switching off, whatever escuta.Acao
             // says. It takes the ghost style.
-            if (natural)
+            if (faseEmAndamento)
             {
                 gesto = GestoDaColuna.DesligarEscuta;
                 acao = "DESLIGAR A ESCUTA";
@@ -319,7 +319,7 @@ public partial class MainWindow
         // O halo só aparece escutando e com a animação do sistema ligada.
         var halo = dentroDaEscuta && escuta != null
             && escuta.Estado == EstadoDaEscuta.Escutando
-            && System.Windows.SystemParameters.ClientAreaAnimation;
+            && SystemParameters.ClientAreaAnimation;
         MicrofoneHalo.Visibility = halo
             ? Visibility.Visible : Visibility.Collapsed;
         // Resets the scale so the halo reappears at rest, not at its last pulse size.
@@ -333,7 +333,7 @@ public partial class MainWindow
         AcaoDaColuna.Visibility = gesto == GestoDaColuna.Nenhum ? Visibility.Collapsed : Visibility.Visible;
         // The microphone line shows only inside listening, outside a running phase, and with no
         // consent pending.
-        LinhaDoMicrofone.Visibility = dentroDaEscuta && !natural && !esperaConsentimentoAgora
+        LinhaDoMicrofone.Visibility = dentroDaEscuta && !faseEmAndamento && !esperaConsentimentoAgora
             ? Visibility.Visible : Visibility.Collapsed;
 
         // With no account state yet, the comment list is still shown.
@@ -453,7 +453,7 @@ public partial class MainWindow
     {
         // Levels are ignored while the halo is hidden, so a hidden halo never scales.
         if (MicrofoneHalo == null || MicrofoneHalo.Visibility != Visibility.Visible) return;
-        if (!System.Windows.SystemParameters.ClientAreaAnimation)
+        if (!SystemParameters.ClientAreaAnimation)
         {
             RepousarHalo();
             MicrofoneHalo.Visibility = Visibility.Collapsed;

@@ -83,10 +83,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// <summary>O texto do botão visível numa das telas de entrada, ou null.</summary>
     private string? BotaoDaKickNaTela()
     {
-        if (LoginButton?.Visibility == Visibility.Visible && LoginButton.Content is string a && a.Trim().Length > 0)
-            return a;
-        if (StartAutomationButton?.Visibility == Visibility.Visible && StartAutomationButton.Content is string c && c.Trim().Length > 0)
-            return c;
+        if (LoginButton?.Visibility == Visibility.Visible && LoginButton.Content is string textoDoLogin && textoDoLogin.Trim().Length > 0)
+            return textoDoLogin;
+        if (StartAutomationButton?.Visibility == Visibility.Visible && StartAutomationButton.Content is string textoDaAutomacao && textoDaAutomacao.Trim().Length > 0)
+            return textoDaAutomacao;
         return null;
     }
 
@@ -439,8 +439,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return $"o arquivo baixado não tem versão legível ('{lida}')";
         if (!Version.TryParse(VersaoInstalada(), out var instalada))
             return "não entendi a versão instalada";
-        var numSemPatch = new Version(deste.Major, deste.Minor, Math.Max(deste.Build, 0));
-        if (numSemPatch <= instalada)
+        var desteSemRevisao = new Version(deste.Major, deste.Minor, Math.Max(deste.Build, 0));
+        if (desteSemRevisao <= instalada)
             return $"o arquivo baixado é a versão {lida}, que não é maior que a instalada {instalada}";
 
         return null;
@@ -517,7 +517,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             if (encerrar)
             {
                 _fechandoConfirmado = true;
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             }
 
             return true;
@@ -671,12 +671,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         try
         {
             _server.BaseUrl = _config.ServerUrl;
-            var r = await _server.TestServerAsync();
+            var resposta = await _server.TestServerAsync();
             SetInternetAvailability(true);
             _servidorOk = true;
 
             // o /health diz quantas contas estão no ar
-            var m = Regex.Match(r ?? "", "\"contas\":(\\d+)");
+            var m = Regex.Match(resposta ?? "", "\"contas\":(\\d+)");
             if (m.Success && int.TryParse(m.Groups[1].Value, out var n))
                 _contasNaRede = n;
 

@@ -326,7 +326,7 @@ namespace PrileZo
             var linha = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+                HorizontalAlignment = HorizontalAlignment.Right,
                 Margin = new Thickness(0, 16, 0, 0)
             };
             var cancelar = new Button

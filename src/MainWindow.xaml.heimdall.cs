@@ -223,26 +223,26 @@ public partial class MainWindow
         else
             HeimdallCabecalhoText.Text = $"Acervo completo {validas}/{exigidas} · nada para decidir";
 
-        HeimdallCabecalhoText.Foreground = (System.Windows.Media.Brush)FindResource(
+        HeimdallCabecalhoText.Foreground = (Brush)FindResource(
             temAcesso && (pedidas > 0 || faltam > 0) ? "Ambar" : "Ink4");
 
         var podePedir = PodePedirSugestoes(out var porqueNao);
-        var htmlDoRecado = _recadoDoHeimdall ?? "";
+        var textoDoRecado = _recadoDoHeimdall ?? "";
         // Fallback hints are used only when no explicit message is set and nothing is generating.
-        if (htmlDoRecado.Length == 0 && temAcesso && estado != null && !_heimdallOcupada)
+        if (textoDoRecado.Length == 0 && temAcesso && estado != null && !_heimdallOcupada)
         {
             if (pedidas > 0 && SugestoesAprovaveisNaLista() == 0)
-                htmlDoRecado = pedidas == 1
+                textoDoRecado = pedidas == 1
                     ? "Essa não passou. Descarta pra liberar o próximo lote."
                     : "Nenhuma delas passou. Descarta pra liberar o próximo lote.";
             else if (pedidas > 0)
-                htmlDoRecado = "Lê antes de aprovar: o que sair leva o seu nome.";
+                textoDoRecado = "Lê antes de aprovar: o que sair leva o seu nome.";
             else if (!podePedir && faltam > 0)
-                htmlDoRecado = porqueNao;
+                textoDoRecado = porqueNao;
         }
 
-        HeimdallSubText.Text = htmlDoRecado;
-        HeimdallSubText.Visibility = htmlDoRecado.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        HeimdallSubText.Text = textoDoRecado;
+        HeimdallSubText.Visibility = textoDoRecado.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
 
         var temPedidas = pedidas > 0;
         var faixaVisivel = temPedidas ? Visibility.Visible : Visibility.Collapsed;
@@ -252,11 +252,11 @@ public partial class MainWindow
         HeimdallMotivoBox.Visibility = faixaVisivel;
 
         // True while a generation or a batch decision runs; both action buttons are disabled then.
-        var botoesLivres = _heimdallOcupada || _lotePendente;
+        var botoesTravados = _heimdallOcupada || _lotePendente;
         HeimdallAprovarButton.Content = aprovaveis == 0 ? "APROVAR MARCADAS" : $"APROVAR MARCADAS ({aprovaveis})";
-        HeimdallAprovarButton.IsEnabled = !botoesLivres && aprovaveis > 0;
+        HeimdallAprovarButton.IsEnabled = !botoesTravados && aprovaveis > 0;
         HeimdallRecusarButton.Content = marcadas <= 1 ? "DESCARTAR" : $"DESCARTAR ({marcadas})";
-        HeimdallRecusarButton.IsEnabled = !botoesLivres && marcadas > 0;
+        HeimdallRecusarButton.IsEnabled = !botoesTravados && marcadas > 0;
 
         var quantasPedir = QuantasPedir();
         HeimdallPedirButton.Visibility = temAcesso && !temPedidas && faltam > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -524,7 +524,7 @@ public partial class MainWindow
     }
 
     private string MotivoEscolhido() =>
-        (HeimdallMotivoBox?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString()
+        (HeimdallMotivoBox?.SelectedItem as ComboBoxItem)?.Content?.ToString()
         ?? "outro";
 
     private void MyMessageBox_TextChanged(object sender, TextChangedEventArgs e)

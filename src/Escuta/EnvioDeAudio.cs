@@ -34,9 +34,9 @@ public sealed class EnvioDeAudio : IDisposable
         // linked token. HttpClient's default timeout would otherwise also apply. With
         // disposeHandler: false, a supplied handler stays with the caller.
         _http = transporte is null
-            ? new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan }
+            ? new HttpClient { Timeout = Timeout.InfiniteTimeSpan }
             : new HttpClient(transporte, disposeHandler: false)
-                { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+                { Timeout = Timeout.InfiniteTimeSpan };
 
         _registrar = registrar;
 

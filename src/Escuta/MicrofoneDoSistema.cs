@@ -362,11 +362,11 @@ namespace PrileZo.Escuta
                 try { waveInReset(_dispositivo); } catch { }
                 if (_memoriaDosCabecalhos != nint.Zero)
                 {
-                    var t = Marshal.SizeOf<WAVEHDR>();
+                    var tamanhoDoCabecalho = Marshal.SizeOf<WAVEHDR>();
                     // Only headers Abrir actually prepared are unprepared, which matters when
                     // Abrir failed partway.
                     for (var i = 0; i < _cabecalhosPreparados; i++)
-                        try { waveInUnprepareHeader(_dispositivo, nint.Add(_memoriaDosCabecalhos, i * t), (uint)t); }
+                        try { waveInUnprepareHeader(_dispositivo, nint.Add(_memoriaDosCabecalhos, i * tamanhoDoCabecalho), (uint)tamanhoDoCabecalho); }
                         catch { }
                 }
                 try { waveInClose(_dispositivo); } catch { }

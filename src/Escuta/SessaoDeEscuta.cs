@@ -300,7 +300,7 @@ public sealed class SessaoDeEscuta
             var duracaoMs = amostras.Length / 16000.0 * 1000.0;
             // Sizes the window to about 30 s of RMS values. Example: 1600-sample chunks (100 ms)
             // keep 300 entries.
-            _janelaMaxima = Math.Max(1, (int)Math.Round(30000.0 / duracaoMs));
+            _janelaMaxima = Math.Max(1, (int)Math.Round(Vad.MsJanelaRuido / duracaoMs));
 
             _janelaRms.Add(rms);
             while (_janelaRms.Count > _janelaMaxima)
@@ -309,7 +309,7 @@ public sealed class SessaoDeEscuta
             }
 
             // The first 2 s only fill the window. There is no threshold and no VAD yet.
-            if (_agoraMs < 2000.0)
+            if (_agoraMs < Vad.MsCalibracao)
             {
                 return;
             }
@@ -318,7 +318,7 @@ public sealed class SessaoDeEscuta
             // kept, except for the very first calibration.
             if (_agoraMs >= _proximoRecalculoMs)
             {
-                _proximoRecalculoMs = _agoraMs + 1000.0;
+                _proximoRecalculoMs = _agoraMs + Vad.MsEntreRecalculos;
 
                 var novoLimiar = Vad.CalibrarComFala(_janelaRms);
 

@@ -77,7 +77,7 @@ namespace PrileZo.Models
                 // An Em without an offset is read as UTC and comes out with Kind Utc, so
                 // ToLocalTime shifts it: 15:00 UTC shows as 12:00 on a machine at UTC−3. A value
                 // that fails to parse is shown as it came.
-                var data = System.DateTime.TryParse(Em, null,
+                var data = DateTime.TryParse(Em, null,
                     System.Globalization.DateTimeStyles.AssumeUniversal
                     | System.Globalization.DateTimeStyles.AdjustToUniversal, out var quando)
                     ? quando.ToLocalTime().ToString("dd/MM HH:mm")

@@ -250,8 +250,8 @@ public static class ErrosDoServidor
             if (raiz.TryGetProperty("error", out JsonElement e) && e.ValueKind == JsonValueKind.String)
                 frase = e.GetString();
             if (string.IsNullOrWhiteSpace(frase)
-                && raiz.TryGetProperty("message", out JsonElement m2) && m2.ValueKind == JsonValueKind.String)
-                frase = m2.GetString();
+                && raiz.TryGetProperty("message", out JsonElement m) && m.ValueKind == JsonValueKind.String)
+                frase = m.GetString();
 
             string? codigo = null;
             if (raiz.TryGetProperty("code", out JsonElement c) && c.ValueKind == JsonValueKind.String)

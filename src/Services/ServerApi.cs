@@ -353,11 +353,11 @@ public sealed class ServerApi
         {
             // skipped:true means the central itself skipped the cycle; a bare 429 is treated as
             // the Kick limit. Both wait the same way.
-            bool limite = documento is { } d
+            bool pulado = documento is { } d
                           && d.TryGetProperty("skipped", out var sk)
                           && sk.ValueKind == JsonValueKind.True;
 
-            resultado.Tipo = limite ? EnvioTipo.Pulo : EnvioTipo.Cadencia;
+            resultado.Tipo = pulado ? EnvioTipo.Pulo : EnvioTipo.Cadencia;
             resultado.EsperarSegundos = ErrosDoServidor.EsperaDoLimite(response, retryAfter);
             return resultado;
         }
