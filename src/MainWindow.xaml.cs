@@ -38,7 +38,7 @@ namespace PrileZo
                     return;
                 }
                 // Only the S256 challenge goes into the URL. The verifier stays in memory and is
-                // sent only at the code exchange on line 55, so it must survive until then.
+                // sent only at the code exchange, so it must survive until then.
                 var verifier = Pkce.Verifier(); var state = Pkce.State(); var challenge = Pkce.Challenge(verifier);
                 var authorize = cfg.AuthorizationEndpoint + "?response_type=code&client_id=" + Uri.EscapeDataString(cfg.ClientId)
                     + "&redirect_uri=" + Uri.EscapeDataString(cfg.RedirectUri) + "&scope=" + Uri.EscapeDataString(cfg.Scopes)
@@ -62,7 +62,7 @@ namespace PrileZo
                 // callback from an earlier or foreign attempt fails here.
                 if (callback.State != state) throw new InvalidOperationException("Falha na validação de segurança do login.");
                 var login = await _server.ExchangeAsync(callback.Code, verifier, cfg.RedirectUri);
-                // The token is set before RefreshSessionStateAsync runs at line 63. That method
+                // The token is set before RefreshSessionStateAsync runs. That method
                 // returns at once while _server.SessionToken is blank, so swapping these steps
                 // would skip the first refresh.
                 _server.SessionToken = login.SessionToken;
@@ -225,7 +225,7 @@ namespace PrileZo
                 if (callback.State != state) throw new InvalidOperationException("Falha na validação de segurança da conta de envio.");
 
                 var response = await _server.LinkSenderAccountAsync(callback.Code, verifier, cfg.RedirectUri);
-                // sessaoNova has to be computed before line 207 overwrites _server.SessionToken.
+                // sessaoNova has to be computed before the line below overwrites _server.SessionToken.
                 // Otherwise the new token would always equal the current one and the saved-session
                 // clock would never restart.
                 var sessaoNova = !string.IsNullOrWhiteSpace(response.SessionToken)
@@ -403,7 +403,7 @@ namespace PrileZo
                     await AtualizarEscutaAsync();
                     await AtualizarRecebidosAsync();
                     await AtualizarConsentimentoDaVozAsync();
-                    // IsAdmin reads _currentUser, which already holds freshUser from line 345, so
+                    // IsAdmin reads _currentUser, which already holds freshUser from above, so
                     // the new role decides the admin lists.
                     if (IsAdmin())
                     {
@@ -418,7 +418,7 @@ namespace PrileZo
                 {
                     // A assinatura venceu: o canal saiu da rede. Aqui só para a automação e avisa.
                     StopAutomationInternal();
-                    // The overdue notice is logged once. Line 386 re-arms it only when access
+                    // The overdue notice is logged once. It is re-armed only when access
                     // comes back.
                     if (!_subscriptionBlockNoticeShown)
                     {
@@ -466,7 +466,7 @@ namespace PrileZo
                 {
                     SetInternetAvailability(false, "Internet instável. Não foi possível consultar sua situação no servidor.");
                     // ??= keeps the time of the first failure, so repeated failures do not push it
-                    // forward. A successful refresh clears it at line 344.
+                    // forward. A successful refresh clears it.
                     _centralMudaDesde ??= DateTime.UtcNow;
                     AplicarEstado();
                 }
@@ -570,7 +570,7 @@ namespace PrileZo
             try
             {
                 // Disconnect is attempted only with a token. Any failure is swallowed so
-                // LimparSessaoLocal on line 508 always runs.
+                // LimparSessaoLocal below always runs.
                 if (!string.IsNullOrWhiteSpace(_server.SessionToken))
                     await _server.DisconnectAsync();
             }

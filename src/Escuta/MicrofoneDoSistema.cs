@@ -303,7 +303,7 @@ namespace PrileZo.Escuta
                 var caps = new WAVEINCAPSW();
                 // A device whose capabilities query fails is skipped, so the list can have gaps in
                 // Indice. Blank names become "Microfone n", counted from 1.
-                if (waveInGetDevCaps(nint.Add(0, (int)i), ref caps, (uint)tamanho) != MMSYSERR_NOERROR) continue;
+                if (waveInGetDevCaps((nint)i, ref caps, (uint)tamanho) != MMSYSERR_NOERROR) continue;
                 var nome = (caps.szPname ?? string.Empty).Trim();
                 lista.Add(new MicrofoneDoSistema
                 {

@@ -480,16 +480,14 @@ public sealed class SessaoDeEscuta
 
     private async Task ObedecerAsync(ResultadoDoEnvio resultado)
     {
-        const int umMinuto = 60;
-
         switch (resultado.Tipo)
         {
             case DesfechoDoBloco.Cota:
-                PausarPorOrdemDaCentral(resultado.Mensagem, resultado.EsperarSegundos > 0 ? resultado.EsperarSegundos : umMinuto);
+                PausarPorOrdemDaCentral(resultado.Mensagem, resultado.EsperarSegundos > 0 ? resultado.EsperarSegundos : SegundosDeCotaSemNumero);
                 break;
 
             case DesfechoDoBloco.PortaFechada:
-                PausarPorOrdemDaCentral(resultado.Mensagem, umMinuto);
+                PausarPorOrdemDaCentral(resultado.Mensagem, SegundosDaPortaFechada);
                 break;
 
             case DesfechoDoBloco.SemAcesso:
