@@ -225,7 +225,7 @@ namespace PrileZo
                 if (callback.State != state) throw new InvalidOperationException("Falha na validação de segurança da conta de envio.");
 
                 var response = await _server.LinkSenderAccountAsync(callback.Code, verifier, cfg.RedirectUri);
-                // sessaoNova has to be computed before the line below overwrites _server.SessionToken.
+                // sessaoNova has to be computed before _server.SessionToken is overwritten below.
                 // Otherwise the new token would always equal the current one and the saved-session
                 // clock would never restart.
                 var sessaoNova = !string.IsNullOrWhiteSpace(response.SessionToken)
